@@ -85,6 +85,7 @@ namespace PostureMonitor
 
 		public void SetUserInteractive(FaceDetectEvent faceRecognizedHandler, Action noFaceRecognizedHandler) {
 			this.OnFaceRecognized = faceRecognizedHandler;
+			this.OnNoFaceRecognized = noFaceRecognizedHandler;
 			registerNextFace = true;
 		}
 

@@ -40,6 +40,10 @@ namespace PostureMonitor
                     MinimizeWindow();
                 }
             }
+            else
+            {
+                RunWelcomeWizard();
+            }
 
             // Init must run before Start, because Start uses the popup created there and relies on
             // the event handlers attached there.
