@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using SQLite.Net.Attributes;
 using SQLite.Net.Interop;
 using Orm = SQLite.Orm;
 using TableMapping = SQLite.TableMapping;
@@ -94,12 +93,12 @@ namespace SQLite.Net
 
         private static bool IsKey(TableMapping map, TableMapping.Column column)
         {
-            return Property(map, column).IsDefined(typeof(PrimaryKeyAttribute));
+            return Property(map, column).IsDefined(typeof(Attributes.PrimaryKeyAttribute));
         }
 
         private static bool IsAutoIncrement(TableMapping map, TableMapping.Column column)
         {
-            return Property(map, column).IsDefined(typeof(AutoIncrementAttribute));
+            return Property(map, column).IsDefined(typeof(Attributes.AutoIncrementAttribute));
         }
 
         private static PropertyInfo Property(TableMapping map, TableMapping.Column column)
