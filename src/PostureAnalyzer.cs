@@ -15,6 +15,7 @@ namespace PostureMonitor
 
         /// <summary>How long a face may be seen without a valid body before detection counts as bad.</summary>
         private static readonly TimeSpan BAD_DETECTION_DELAY = TimeSpan.FromSeconds(5);
+        /// <summary>The last frame that passed the sanity check or showed no face.</summary>
         private DateTime lastGoodDetectionTime = DateTime.Now;
 
         public event PostureAnalyzedEvent OnPostureAnalyzedEvent;
@@ -25,7 +26,12 @@ namespace PostureMonitor
 
         public double PostureQuality => LastProcessingFrame?.postureQuality ?? double.NaN;
 
-        public bool IsBadDetection => DateTime.Now - lastGoodDetectionTime > BAD_DETECTION_DELAY;
+        /// <summary>
+        /// True while frames arrive and none has passed the sanity check with a face in view for a
+        /// few seconds.
+        /// </summary>
+        public bool IsBadDetection => LastProcessingFrame != null && DateTime.Now - LastProcessingFrame.timestamp < BAD_DETECTION_DELAY
+            && LastProcessingFrame.timestamp - lastGoodDetectionTime > BAD_DETECTION_DELAY;
 
         public bool IsCalibrated => userManager.LastRecognizedUser?.Calibration != null;
 

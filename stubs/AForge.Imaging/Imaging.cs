@@ -13,7 +13,6 @@ namespace AForge.Imaging
         public int Width { get; }
         public int Height { get; }
         public int Stride { get; }
-        public PixelFormat PixelFormat { get; }
 
         public UnmanagedImage(BitmapData bitmapData)
         {
@@ -21,16 +20,15 @@ namespace AForge.Imaging
             Width = bitmapData.Width;
             Height = bitmapData.Height;
             Stride = bitmapData.Stride;
-            PixelFormat = bitmapData.PixelFormat;
         }
     }
 
     public static class Image
     {
         /// <summary>A 16bpp grayscale bitmap as an 8bpp indexed grayscale one, keeping each pixel's high byte.</summary>
-        public static unsafe Bitmap Convert16bppTo8bpp(Bitmap bimap)
+        public static unsafe Bitmap Convert16bppTo8bpp(Bitmap image)
         {
-            int width = bimap.Width, height = bimap.Height;
+            int width = image.Width, height = image.Height;
             Bitmap result = new Bitmap(width, height, PixelFormat.Format8bppIndexed);
             ColorPalette palette = result.Palette;
             for (int i = 0; i < 256; i++)
@@ -39,7 +37,7 @@ namespace AForge.Imaging
             }
             result.Palette = palette;
 
-            BitmapData source = bimap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, bimap.PixelFormat);
+            BitmapData source = image.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, image.PixelFormat);
             BitmapData target = result.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
             for (int y = 0; y < height; y++)
             {
@@ -50,7 +48,7 @@ namespace AForge.Imaging
                     targetRow[x] = (byte)(sourceRow[x] >> 8);
                 }
             }
-            bimap.UnlockBits(source);
+            image.UnlockBits(source);
             result.UnlockBits(target);
             return result;
         }
@@ -59,19 +57,10 @@ namespace AForge.Imaging
 
 namespace AForge.Imaging.Filters
 {
-    /// <summary>Weights of the colour channels for a grayscale image.</summary>
+    /// <summary>A colour-to-grayscale filter; CameraPipeline creates one but applies it nowhere.</summary>
     public class Grayscale
     {
-        public readonly double RedCoefficient;
-        public readonly double GreenCoefficient;
-        public readonly double BlueCoefficient;
-
-        public Grayscale(double cr, double cg, double cb)
-        {
-            RedCoefficient = cr;
-            GreenCoefficient = cg;
-            BlueCoefficient = cb;
-        }
+        public Grayscale(double cr, double cg, double cb) { }
     }
 
     public abstract class BaseResizeFilter
