@@ -65,7 +65,6 @@ namespace PostureMonitor
         private void DeleteButton_Click(object sender, RoutedEventArgs e)
         {
             if (!(UserList.SelectedItem is User user)) return;
-            if (MessageBox.Show(this, $"Delete the user {user.Name}?", Title, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             userManager.DeleteUser(user.Id);
             if (userManager.LastRecognizedUser == user)
             {
