@@ -77,7 +77,9 @@ namespace PostureMonitor
 			if (fi.faceId != LastFaceId) {
 				lastFaceStartTime = fi.timestamp;
 				fi.faceChanged = true;
-				OnFaceRegistered = null;
+				if (fi.faceDetectionStatus != FaceDetectionStatus.NewFaceRegistered) {
+					OnFaceRegistered = null;
+				}
 			}
 			LastFaceInfo = fi;
 			return fi;

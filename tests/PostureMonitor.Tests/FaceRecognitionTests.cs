@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -40,10 +41,12 @@ namespace PostureMonitor.Tests
             PXCMScene.FaceRecognitionId = 0;
             StartCamera(faceRecognition);
 
-            faceRecognition.SetUserInBackground(fi => { });
+            var prompted = new List<int?>();
+            faceRecognition.SetUserInBackground(fi => prompted.Add(fi.faceId));
             FaceInfo registered = Frame(faceRecognition);
             Assert.Equal(FaceDetectionStatus.NewFaceRegistered, registered.faceDetectionStatus);
             Assert.NotNull(registered.faceId);
+            Assert.Equal(new[] { registered.faceId }, prompted);
             Assert.Equal(new Size(80, 100), faceRecognition.LastFacePicture.Size);
             Assert.Equal(new Rectangle(280, 120, 80, 100), registered.faceRect);
             Assert.Equal(600, registered.faceAvgDepth);
