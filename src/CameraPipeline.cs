@@ -135,6 +135,7 @@ namespace PostureMonitor
                     if (bmpOriginal.Height != 480 || bmpOriginal.Width != 640)
                     {
                         bmp = resizeFilter.Apply(bmpOriginal);
+                        bmpOriginal.Dispose();
                     }
 
                     Rectangle bmpRect = new Rectangle(System.Drawing.Point.Empty, bmp.Size);
@@ -240,8 +241,8 @@ namespace PostureMonitor
             {
                 // Cannot process last frame, due to expired/invalidated sample
                 Console.WriteLine($"{nameof(SkipFrameException)}: {ex.Message}\n{ex.InnerException}");
-                // A skipped frame is reported as a failed process without stopping the stream.
-                return pxcmStatus.PXCM_STATUS_PROCESS_FAILED;
+                // A skipped frame is dropped without an error status, which would stop the stream.
+                return pxcmStatus.PXCM_STATUS_NO_ERROR;
             }
             catch (Exception ex)
             {
@@ -276,87 +277,96 @@ namespace PostureMonitor
                     throw new Exception("Intel RealSense redistributable is not installed.");
                 }
 
-                // Enable all streams
-                // NOTE: All streams requested must be enabled, or no sample will be provided.
-                pxcmStatus sts = senseManager.EnableStream(PXCMCapture.StreamType.STREAM_TYPE_COLOR, 640, 480, 30);
-                if (sts < pxcmStatus.PXCM_STATUS_NO_ERROR)
+                try
                 {
-                    throw new Exception("Error initializing color stream: " + sts);
-                }
-
-                sts = senseManager.EnableStream(PXCMCapture.StreamType.STREAM_TYPE_DEPTH, 640, 480, 30);
-                if (sts < pxcmStatus.PXCM_STATUS_NO_ERROR)
-                {
-                    throw new Exception("Error initializing depth stream: " + sts);
-                }
-
-                // Enable face tracking
-                sts = senseManager.EnableFace();
-                if (sts < pxcmStatus.PXCM_STATUS_NO_ERROR)
-                {
-                    throw new Exception("Error enabling face tracking module: " + sts);
-                }
-
-                PXCMFaceModule faceModule = senseManager.QueryFace();
-
-                using (PXCMFaceConfiguration faceConfiguration = faceModule.CreateActiveConfiguration())
-                {
-                    faceConfiguration.SetTrackingMode(PXCMFaceConfiguration.TrackingModeType.FACE_MODE_COLOR_PLUS_DEPTH);
-                    faceConfiguration.detection.isEnabled = true;
-                    faceConfiguration.detection.maxTrackedFaces = 1;
-                    faceConfiguration.detection.smoothingLevel = PXCMFaceConfiguration.SmoothingLevelType.SMOOTHING_MEDIUM;
-                    faceConfiguration.strategy = PXCMFaceConfiguration.TrackingStrategyType.STRATEGY_CLOSEST_TO_FARTHEST;
-
-                    // Recognition is configured on the same configuration object before
-                    // ApplyChanges, so its settings are applied along with the rest.
-                    faceRecognition.Initialize(faceConfiguration.QueryRecognition());
-
-                    sts = faceConfiguration.ApplyChanges();
+                    // Enable all streams
+                    // NOTE: All streams requested must be enabled, or no sample will be provided.
+                    pxcmStatus sts = senseManager.EnableStream(PXCMCapture.StreamType.STREAM_TYPE_COLOR, 640, 480, 30);
                     if (sts < pxcmStatus.PXCM_STATUS_NO_ERROR)
-                        throw new Exception("Error setting face tracking module configuration: " + sts);
+                    {
+                        throw new Exception("Error initializing color stream: " + sts);
+                    }
+
+                    sts = senseManager.EnableStream(PXCMCapture.StreamType.STREAM_TYPE_DEPTH, 640, 480, 30);
+                    if (sts < pxcmStatus.PXCM_STATUS_NO_ERROR)
+                    {
+                        throw new Exception("Error initializing depth stream: " + sts);
+                    }
+
+                    // Enable face tracking
+                    sts = senseManager.EnableFace();
+                    if (sts < pxcmStatus.PXCM_STATUS_NO_ERROR)
+                    {
+                        throw new Exception("Error enabling face tracking module: " + sts);
+                    }
+
+                    PXCMFaceModule faceModule = senseManager.QueryFace();
+
+                    using (PXCMFaceConfiguration faceConfiguration = faceModule.CreateActiveConfiguration())
+                    {
+                        faceConfiguration.SetTrackingMode(PXCMFaceConfiguration.TrackingModeType.FACE_MODE_COLOR_PLUS_DEPTH);
+                        faceConfiguration.detection.isEnabled = true;
+                        faceConfiguration.detection.maxTrackedFaces = 1;
+                        faceConfiguration.detection.smoothingLevel = PXCMFaceConfiguration.SmoothingLevelType.SMOOTHING_MEDIUM;
+                        faceConfiguration.strategy = PXCMFaceConfiguration.TrackingStrategyType.STRATEGY_CLOSEST_TO_FARTHEST;
+
+                        // Recognition is configured on the same configuration object before
+                        // ApplyChanges, so its settings are applied along with the rest.
+                        faceRecognition.Initialize(faceConfiguration.QueryRecognition());
+
+                        sts = faceConfiguration.ApplyChanges();
+                        if (sts < pxcmStatus.PXCM_STATUS_NO_ERROR)
+                            throw new Exception("Error setting face tracking module configuration: " + sts);
+                    }
+
+                    // Set the handler before initialization to avoid missing the first processed sample
+                    sts = senseManager.Init(handler);
+
+                    if (sts < pxcmStatus.PXCM_STATUS_NO_ERROR)
+                    {
+                        throw new Exception($"Error initializing RealSense: {sts}\nPlease check your camera connection.");
+                    }
+
+                    // Set device options
+                    PXCMCapture.Device device = senseManager.captureManager.device;
+                    device.SetMirrorMode(PXCMCapture.Device.MirrorMode.MIRROR_MODE_HORIZONTAL);
+
+                    // Both values are read only after Init, when the device exists; until then the
+                    // frame code would divide by a depth unit of 0.
+                    depthLowConfidenceValue = device.QueryDepthLowConfidenceValue();
+                    rawDepthUnitMilimeters = device.QueryDepthUnit() / 1000f; // * value = milimeters
+
+                    sts = senseManager.StreamFrames(false);
+                    if (sts < pxcmStatus.PXCM_STATUS_NO_ERROR)
+                    {
+                        throw new Exception("Error starting posture tracking stream: " + sts);
+                    }
+
+                    // FaceData is created after streaming starts and handed to face recognition before
+                    // the face module is disposed.
+                    FaceData = faceModule.CreateOutput();
+                    faceRecognition.FaceData = FaceData;
+
+                    faceModule?.Dispose();
+
+                    if (FaceData == null)
+                    {
+                        throw new Exception("Error creating face data object.");
+                    }
+
+                    // Set global device options
+                    device.SetDepthConfidenceThreshold(100);
+                    device.SetIVCAMFilterOption(7);
+                    device.SetIVCAMAccuracy(PXCMCapture.Device.IVCAMAccuracy.IVCAM_ACCURACY_MEDIAN);
+                    device.SetIVCAMMotionRangeTradeOff(10); // 0 - 100
+                    device.SetIVCAMLaserPower(12); // 0 - 16
                 }
-
-                // Set the handler before initialization to avoid missing the first processed sample
-                sts = senseManager.Init(handler);
-
-                if (sts < pxcmStatus.PXCM_STATUS_NO_ERROR)
+                catch
                 {
-                    throw new Exception($"Error initializing RealSense: {sts}\nPlease check your camera connection.");
+                    // A manager that failed to start is closed and cleared, so the next Start() tries again.
+                    Stop();
+                    throw;
                 }
-
-                // Set device options
-                PXCMCapture.Device device = senseManager.captureManager.device;
-                device.SetMirrorMode(PXCMCapture.Device.MirrorMode.MIRROR_MODE_HORIZONTAL);
-
-                // Both values are read only after Init, when the device exists; until then the
-                // frame code would divide by a depth unit of 0.
-                depthLowConfidenceValue = device.QueryDepthLowConfidenceValue();
-                rawDepthUnitMilimeters = device.QueryDepthUnit() / 1000f; // * value = milimeters
-
-                sts = senseManager.StreamFrames(false);
-                if (sts < pxcmStatus.PXCM_STATUS_NO_ERROR)
-                {
-                    throw new Exception("Error starting posture tracking stream: " + sts);
-                }
-
-                // FaceData is created after streaming starts and handed to face recognition before
-                // the face module is disposed.
-                FaceData = faceModule.CreateOutput();
-                faceRecognition.FaceData = FaceData;
-
-                faceModule?.Dispose();
-
-                if (FaceData == null)
-                {
-                    throw new Exception("Error creating face data object.");
-                }
-
-                // Set global device options
-                device.SetDepthConfidenceThreshold(100);
-                device.SetIVCAMFilterOption(7);
-                device.SetIVCAMAccuracy(PXCMCapture.Device.IVCAMAccuracy.IVCAM_ACCURACY_MEDIAN);
-                device.SetIVCAMMotionRangeTradeOff(10); // 0 - 100
-                device.SetIVCAMLaserPower(12); // 0 - 16
             }
         }
 

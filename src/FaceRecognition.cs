@@ -101,6 +101,7 @@ namespace PostureMonitor
 			PXCMImage.ImageData imgData;
 			if (img != null && img.AcquireAccess(PXCMImage.Access.ACCESS_READ, PXCMImage.PixelFormat.PIXEL_FORMAT_RGB32, out imgData) == pxcmStatus.PXCM_STATUS_NO_ERROR) {
 				Bitmap faceImage = imgData.ToBitmap(0, img.info.width, img.info.height);
+				img.ReleaseAccess(imgData);
 				var clonedFaceRect = fi.faceRect.Clone().Translate(640, 480, faceImage.Width, faceImage.Height);
 				var faceImageClone = faceImage.Clone(clonedFaceRect, faceImage.PixelFormat);
 				faceImage.Dispose();

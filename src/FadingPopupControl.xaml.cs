@@ -38,8 +38,14 @@ namespace PostureMonitor {
 		public void ShowPopup(string message, bool disableParentWindow = false) {
 			isOpen = true;
 			this.Dispatcher.InvokeAsync(() => {
-				this.disableParentWindow = disableParentWindow;
-				this.parentWindowEnabled = ParentWindow?.IsEnabled ?? true;
+				// A fade still pending from an earlier flash or close would close this popup too.
+				((Storyboard)this.Resources["StatusFader"]).Stop(popupBackground);
+				// While an earlier popup still holds the parent window disabled, the state saved
+				// before it is kept and restored on close.
+				if (!this.disableParentWindow) {
+					this.parentWindowEnabled = ParentWindow?.IsEnabled ?? true;
+				}
+				this.disableParentWindow |= disableParentWindow;
 				if (disableParentWindow && ParentWindow != null) {
 					ParentWindow.IsEnabled = false;
 				}
@@ -54,6 +60,8 @@ namespace PostureMonitor {
 				}
 				else { // Regular case
 					popup.IsOpen = ParentWindow.IsVisible;
+					ParentWindow.LocationChanged -= ParentWindowLocationChangeHandler;
+					ParentWindow.IsVisibleChanged -= ParentWindowVisibilityChangeHandler;
 					ParentWindow.LocationChanged += ParentWindowLocationChangeHandler;
 					ParentWindow.IsVisibleChanged += ParentWindowVisibilityChangeHandler;
 				}
@@ -88,7 +96,7 @@ namespace PostureMonitor {
 				Storyboard statusFader = (Storyboard)this.Resources["StatusFader"];
 				statusFader.FillBehavior = FillBehavior.Stop;
 				statusFader.BeginTime = delay;
-				statusFader.Begin(popupBackground);
+				statusFader.Begin(popupBackground, true);
 			});
 		}
 
@@ -103,6 +111,7 @@ namespace PostureMonitor {
 			if (disableParentWindow && ParentWindow != null) {
 				ParentWindow.IsEnabled = parentWindowEnabled;
 			}
+			disableParentWindow = false;
 		}
 	}
 }

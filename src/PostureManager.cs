@@ -172,7 +172,7 @@ namespace PostureMonitor
             }
 
             // The task completes through one of the two callbacks: the user on success, null when
-            // no valid readings are obtained. It stays pending if the dialog returns no user.
+            // the dialog returns no user or no valid readings are obtained.
             var userTaskSource = new TaskCompletionSource<User>();
 
             faceRecognition.SetUserInteractive(
@@ -184,7 +184,11 @@ namespace PostureMonitor
                         user = await userManager.ShowSelectUserDialog(registerPrompt, fi.faceId, forceNewUser);
                     }
 
-                    if(user == null) return;
+                    if(user == null)
+                    {
+                        userTaskSource.SetResult(null);
+                        return;
+                    }
 
                     if (calibrate)
                     {
