@@ -150,8 +150,7 @@ namespace PostureMonitor
                         float zRange = 500f; // in mm - consider user's body thickness
                         if (float.IsNaN(faceInfo.faceAvgDepth))
                         {
-                            Rectangle rectangleEmpty = Rectangle.Empty;
-                            if (!rectangleEmpty.Equals(faceInfo.faceRect))
+                            if (faceInfo.faceRect != Rectangle.Empty)
                             {
                                 // When face tracking gave a rectangle but no depth, the depth is
                                 // re-measured on the raw 16-bit pixels before they are rewritten
@@ -177,7 +176,7 @@ namespace PostureMonitor
                         // zMax..65535 to the top 15%, so 70% of the output range is spent on the
                         // band around the face.
                         float[] X = { 0, zMin, zMax, 65535 }; // in raw
-                        float[] Y = { 0, 0.15f * 65535, 0.85f * 65535, 65535 }; // in raw0
+                        float[] Y = { 0, 0.15f * 65535, 0.85f * 65535, 65535 }; // in raw
 
                         // Interpolating the corners and middle point of our cropping range, using a cubic spline
                         CubicSpline spline = new CubicSpline(X, Y);

@@ -60,8 +60,7 @@ namespace PostureMonitor
                     SolidColorBrush result = neutralBrush;
                     if(value != null)
                     {
-                        TimeSpan? timeSpanValue = (TimeSpan)value;
-                        result = ConvertToBrush(timeSpanValue.Value);
+                        result = ConvertToBrush((TimeSpan)value);
                     }
 
                     if (targetType == typeof(Brush)) { return result; }
