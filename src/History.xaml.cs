@@ -174,7 +174,7 @@ namespace PostureMonitor
 
                         // Days whose average is NaN produce a NaN point, which OxyPlot treats as
                         // invalid and does not draw.
-                        var postureSeriesAvg = CreateDailyDataSeries("PostureQuality", dailyData, (dd) => dd.averageQuality, System.Windows.Media.Colors.MediumSeaGreen);
+                        var postureSeriesAvg = CreateDailyDataSeries("PostureQuality", dailyData, (dd) => dd.averageQuality, Colors.MediumSeaGreen);
                         if (postureSeriesAvg != null) { model.Series.Add(postureSeriesAvg); }
                         
 
@@ -275,7 +275,7 @@ namespace PostureMonitor
 
                         // Plots the total overlong sitting per day, warn and critical parts
                         // summed, in hours.
-                        var oversitTimeSeries = CreateDailyDataSeries("OversitTime", dailyData, (dd) => dd.OversitWarn.TotalHours + dd.OversitCritical.TotalHours, System.Windows.Media.Color.Multiply(System.Windows.Media.Colors.Red, 0.6f));
+                        var oversitTimeSeries = CreateDailyDataSeries("OversitTime", dailyData, (dd) => dd.OversitWarn.TotalHours + dd.OversitCritical.TotalHours, Color.Multiply(Colors.Red, 0.6f));
                         if (oversitTimeSeries != null) { model.Series.Add(oversitTimeSeries); }
 
                         OversitHistoryChart.Model = model;
@@ -345,7 +345,7 @@ namespace PostureMonitor
         /// Returns null for an empty collection so callers add no series; otherwise one stem point
         /// per day, in the collection's order.
         /// </summary>
-        protected StemSeries CreateDailyDataSeries(string yAxisKey, ICollection<DailyData> dailyData, Func<DailyData, double> valueFunc, System.Windows.Media.Color color)
+        protected StemSeries CreateDailyDataSeries(string yAxisKey, ICollection<DailyData> dailyData, Func<DailyData, double> valueFunc, Color color)
         {
             if (dailyData.Count == 0) { return null; }
 

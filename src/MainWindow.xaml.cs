@@ -140,7 +140,7 @@ namespace PostureMonitor
             Application.Current.Shutdown();
         }
 
-        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Window_Closing(object sender, CancelEventArgs e)
         {
             // Once calibrated, closing only hides the window to the tray so monitoring continues;
             // before calibration it exits the application.

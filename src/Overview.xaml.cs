@@ -16,30 +16,30 @@ namespace PostureMonitor
     /// <summary>
     /// Converts a PostureState's duration into a color value based on current user settings.
     /// </summary>
-    public class DurationColorValueConverter : System.Windows.Data.IValueConverter
+    public class DurationColorValueConverter : IValueConverter
     {
         // Parameters: duration (TimeSpan) -> Brush or Color
 
-        static readonly System.Windows.Media.SolidColorBrush neutralBrush = new System.Windows.Media.SolidColorBrush(OxyPlot.OxyColor.FromUInt32(0xFF606060).ToColor());
+        static readonly SolidColorBrush neutralBrush = new SolidColorBrush(OxyColor.FromUInt32(0xFF606060).ToColor());
         /// <summary>
         /// Hues 0, 0.1666 and 0.3333 give red, orange and green at the same saturation and value.
         /// </summary>
-        static readonly System.Windows.Media.SolidColorBrush redBrush = new System.Windows.Media.SolidColorBrush(OxyPlot.OxyColor.FromHsv(0, 0.6667, 0.75).ToColor());
-        static readonly System.Windows.Media.SolidColorBrush orangeBrush = new System.Windows.Media.SolidColorBrush(OxyPlot.OxyColor.FromHsv(0.1666, 0.6667, 0.75).ToColor());
-        static readonly System.Windows.Media.SolidColorBrush greenBrush = new System.Windows.Media.SolidColorBrush(OxyPlot.OxyColor.FromHsv(0.3333, 0.6667, 0.75).ToColor());
+        static readonly SolidColorBrush redBrush = new SolidColorBrush(OxyColor.FromHsv(0, 0.6667, 0.75).ToColor());
+        static readonly SolidColorBrush orangeBrush = new SolidColorBrush(OxyColor.FromHsv(0.1666, 0.6667, 0.75).ToColor());
+        static readonly SolidColorBrush greenBrush = new SolidColorBrush(OxyColor.FromHsv(0.3333, 0.6667, 0.75).ToColor());
 
         /// <summary>
         /// Thresholds are strict: a duration equal to a limit stays in the lower band, and critical
         /// is checked before warn.
         /// </summary>
-        public System.Windows.Media.SolidColorBrush ConvertToBrush(TimeSpan duration)
+        public SolidColorBrush ConvertToBrush(TimeSpan duration)
         {
             if (duration > UserManager.Instance.CurrentUserSettings.BreakCriticalInterval) { return redBrush; }
             if (duration > UserManager.Instance.CurrentUserSettings.BreakWarnInterval) { return orangeBrush; }
             return greenBrush;
         }
 
-        public System.Windows.Media.Color ConvertToColor(TimeSpan duration)
+        public Color ConvertToColor(TimeSpan duration)
         {
             return ConvertToBrush(duration).Color;
         }
@@ -123,7 +123,7 @@ namespace PostureMonitor
             }
         }
 
-        private void HandleUserManagerPropertyChange(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void HandleUserManagerPropertyChange(object sender, PropertyChangedEventArgs e)
         {
             if (!IsVisible) { return; }
 
