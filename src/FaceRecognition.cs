@@ -24,7 +24,7 @@ namespace PostureMonitor
 		}
 
 		private DateTime lastFaceStartTime = DateTime.Now;
-		public TimeSpan LastFaceStartTime {
+		public TimeSpan LastFaceDuration {
 			get { return DateTime.Now - lastFaceStartTime; }
 		}
 

@@ -302,7 +302,7 @@ namespace PostureMonitor
                 if (!userManager.IsUserRecognized &&
                     userManager.LastUserTime > UNRECOGNIZED_USER_PROMPT_DELAY &&
                     faceRecognition.IsFaceDetected &&
-                    faceRecognition.LastFaceStartTime > UNRECOGNIZED_USER_PROMPT_DELAY &&
+                    faceRecognition.LastFaceDuration > UNRECOGNIZED_USER_PROMPT_DELAY &&
                     postureAnalyzer.LastBodyValid &&
                     !userManager.IsUserSelectionDialogOpen)
                 {

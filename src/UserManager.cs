@@ -105,10 +105,10 @@ namespace PostureMonitor
 
         public User DeleteUser(int userId)
         {
-            User out_user;
-            usersById.TryRemove(userId, out out_user);
+            User removedUser;
+            usersById.TryRemove(userId, out removedUser);
             Db.DeleteUser(userId);
-            return out_user;
+            return removedUser;
         }
 
         public void SaveCurrentUser()
